@@ -3,6 +3,7 @@ using System.Text;
 using System.Net;
 using System.IO;
 using System.Data;
+using System.Globalization;
 
 namespace MISFIT
 {
@@ -108,11 +109,13 @@ namespace MISFIT
         }
 
         /// <summary>
-        /// Unlike GetPersonsByName this does not check the cache age, so table is null until a name
-        /// lookup has loaded it.
+        /// Like GetPersonsByName this checks the cache age first, so the table is loaded or
+        /// reloaded as needed.
         /// </summary>
         public DataRow[] GetPersonsByRankRange(int rankBegin, int rankEnd)
         {
+            CheckCacheAge();
+
             DataRow[] foundRows; 
             string filterStr;
 
@@ -279,7 +282,7 @@ namespace MISFIT
                         newRow = table.NewRow();
                         newRow["rank"] = Int32.Parse(rank_str);
                         newRow["person"] = user_str;
-                        newRow["credit"] = Convert.ToDouble(credit_str);
+                        newRow["credit"] = Convert.ToDouble(credit_str, CultureInfo.InvariantCulture);
                         table.Rows.Add(newRow);
                     }
                 }
@@ -291,12 +294,12 @@ namespace MISFIT
         {
             // The browser-like user-agent header is sent with the request; the response is read
             // whole into memory.
-            WebClient webClient = new WebClient();
+            using WebClient webClient = new WebClient();
             StringBuilder html = new StringBuilder();
             webClient.Headers.Add("user-agent", "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;)");
 
-            Stream strm = webClient.OpenRead(URI);
-            StreamReader sr = new StreamReader(strm);
+            using Stream strm = webClient.OpenRead(URI);
+            using StreamReader sr = new StreamReader(strm);
             html.Append(sr.ReadToEnd());
             strm.Close();
             sr.Close();

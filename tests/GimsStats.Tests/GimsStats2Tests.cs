@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -14,6 +15,7 @@ public class GimsStats2Tests : IDisposable
     readonly string dir = Directory.CreateTempSubdirectory("gimsstats").FullName;
     readonly string producers, cache;
     readonly WebApplication server;
+    readonly CultureInfo culture = CultureInfo.CurrentCulture;
 
     public GimsStats2Tests()
     {
@@ -32,6 +34,7 @@ public class GimsStats2Tests : IDisposable
     public void Dispose()
     {
         server.StopAsync().Wait();
+        CultureInfo.CurrentCulture = culture;
         Directory.Delete(dir, true);
     }
 
@@ -42,6 +45,8 @@ public class GimsStats2Tests : IDisposable
     public void NameLookupGivesTheRowOfTheModesReport(int mode,
         int aliceRank, double aliceCredit, int bobRank, double bobCredit)
     {
+        // The page's credits use a dot whatever the caller's culture.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         var stats = new GimsStats2(60, (Globals.GIMPS_STATS_MODES)mode, cache);
 
         var alice = Assert.Single(stats.GetPersonsByName("alice"));
@@ -54,6 +59,8 @@ public class GimsStats2Tests : IDisposable
     [Fact]
     public void RankRangeIsInclusiveAndSortedByRank()
     {
+        // A range asked for first loads the report itself.
+        Assert.Equal("ALICE", Assert.Single(new GimsStats2(60, Globals.GIMPS_STATS_MODES._PRIMENET, cache).GetPersonsByRankRange(1, 1))["person"]);
         var stats = new GimsStats2(60, Globals.GIMPS_STATS_MODES._PRIMENET, cache);
         stats.GetPersonsByName("Alice");
 
