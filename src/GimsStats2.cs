@@ -139,9 +139,7 @@ namespace MISFIT
         private bool ParseHTMLintoStructuredTable(StringBuilder html, ref DataTable table)
         {
 
-            bool success=false;
-
-            StringBuilder tableHTML = null;
+            string tableHTML = null;
 
             int posBeginHTMLtable=0, posEndHTMLtable=0;
             int tableHTMLLength=0;
@@ -169,23 +167,19 @@ namespace MISFIT
 
             // we need to make everything upcase to get proper tokens since some folks have screwy html
 
-            tableHTML = new StringBuilder(html.ToString().Substring(posBeginHTMLtable, tableHTMLLength).ToUpper());
+            tableHTML = html.ToString().Substring(posBeginHTMLtable, tableHTMLLength).ToUpper();
 
-            using (StringReader tr = new StringReader(tableHTML.ToString()))
+            using (StringReader tr = new StringReader(tableHTML))
             {
                 string line;
-                int CurLineNum = 0;
                 while ((line = tr.ReadLine()) != null)
                 {
-                    CurLineNum++;
                     string LineCopyTotal;
                     LineCopyTotal = line.Trim();
 
-                    string myline = LineCopyTotal;
-                    
                     // split the line at spaces
 
-                    string[] ary = myline.Split(' ');
+                    string[] words = LineCopyTotal.Split(' ');
 
                     //   Array:
 
@@ -197,12 +191,12 @@ namespace MISFIT
                     string user_str = string.Empty;
                     string credit_str = string.Empty;
 
-                    string [] haggis;
+                    string [] creditWords;
 
                     // only process the row if it has a valid rank
 
 
-                    if (int.TryParse(ary[0], out rank))
+                    if (int.TryParse(words[0], out rank))
                     {
 
                         // truncate at pipe
@@ -211,9 +205,7 @@ namespace MISFIT
                
                         // grab rank...
 
-                        rank_str = ary[0];
-
-                        CurLineNum++;
+                        rank_str = words[0];
 
                         // we have a valid row we can process...
 
@@ -230,8 +222,6 @@ namespace MISFIT
 
                             segment = LineCopyTotal.IndexOf('>');
                             segment_end = LineCopyTotal.IndexOf("</A>");
-                            // For a row whose anchor starts the name at position 20, the name
-                            // begins at position 21.
                             segment++; // we want it to skip the '>' character for this spot
 
                             // grab segment 
@@ -242,8 +232,8 @@ namespace MISFIT
 
                             credit_str = LineCopyTotal.Substring(segment_end + 4);
                             credit_str = credit_str.Trim();
-                            haggis = credit_str.Split(' ');
-                            credit_str = haggis[0].Trim();
+                            creditWords = credit_str.Split(' ');
+                            credit_str = creditWords[0].Trim();
 
                             user_str = user_str.Trim();
                          
@@ -269,8 +259,8 @@ namespace MISFIT
                             credit_str = credit_str.Trim();
                             // Only the first word after the name is kept as the credit; later
                             // columns are ignored.
-                            haggis = credit_str.Split(' ');
-                            credit_str = haggis[0].Trim();
+                            creditWords = credit_str.Split(' ');
+                            credit_str = creditWords[0].Trim();
 
                             user_str = user_str.Trim();
                           
@@ -280,14 +270,14 @@ namespace MISFIT
 
                         DataRow newRow;
                         newRow = table.NewRow();
-                        newRow["rank"] = Int32.Parse(rank_str);
+                        newRow["rank"] = rank;
                         newRow["person"] = user_str;
                         newRow["credit"] = Convert.ToDouble(credit_str, CultureInfo.InvariantCulture);
                         table.Rows.Add(newRow);
                     }
                 }
             }
-            return success;
+            return false;
         }
 
         private StringBuilder FetchHTMLFromURI(string URI)
